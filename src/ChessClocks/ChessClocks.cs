@@ -192,6 +192,7 @@ namespace ChessClocks {
                 _WhiteTimeLeft = _BlackTimeLeft = _WhiteExpectedTotalTime = _BlackExpectedTotalTime = _CurrentTC.TotalTimePerTC.TotalMilliseconds;
                 _WhiteMovesToTC = _BlackMovesToTC = _CurrentTC.MovesPerTC;
             }
+            SetGroupText();
             RefreshMoves();
             RefreshClocks();
             lblTCInfo.Text = _CurrentTC.ToString();

@@ -262,7 +262,7 @@ namespace ChessClocks.Tests {
             Environment.CurrentDirectory = dir;
             try {
                 _Form.Dispose();
-            var text = Answer(Open);
+                var text = Answer(Open);
                 Assert.StartsWith("Problem loading ChessClockConfig.xml.", text);
                 Assert.Contains("Description=\"bad\"", text);
                 Assert.Single(Control<ToolStripMenuItem>("timeControlsToolStripMenuItem").DropDownItems);

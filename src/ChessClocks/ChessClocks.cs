@@ -227,9 +227,9 @@ namespace ChessClocks {
             }
         }
 
-        private const double INTERVAL = (double)103; // milliseconds
-        private const double SHORT_TIME_LIMIT = (double)(60000 * 10); // 10 minutes
-        private const double WARN_LIMIT = (double)120000; // 2 minutes
+        private const double INTERVAL = 103; // milliseconds
+        private const double SHORT_TIME_LIMIT = 60000 * 10; // 10 minutes
+        private const double WARN_LIMIT = 120000; // 2 minutes
         private const int WM_HOTKEY = 0x0312;
         private volatile TimeControl _CurrentTC;
         private volatile bool _WTM = true;
@@ -451,7 +451,7 @@ namespace ChessClocks {
             grpWhite.Height = (ClientRectangle.Height - MainMenu.Height - panel2.Height) / 2;
 
             Font f = lblWhiteTime.Font;
-            f = new Font(f.FontFamily, (float)lblWhiteTime.Height / 1.5f, GraphicsUnit.Pixel);
+            f = new Font(f.FontFamily, lblWhiteTime.Height / 1.5f, GraphicsUnit.Pixel);
             lblWhiteTime.Font = lblBlackTime.Font = f;
         }
 
@@ -574,7 +574,7 @@ namespace ChessClocks {
         /// </summary>
         /// <param name="key">The hot key code.</param>
         private void ProcessHotKey(int key) {
-            HandleKeyDown(((Keys)(key >> 16))); // form only handles keys
+            HandleKeyDown((Keys)(key >> 16)); // form only handles keys
         }
         
         /// <summary>

@@ -17,10 +17,7 @@ namespace ChessClocks {
         public ChessClocks() {
             InitializeComponent();
 
-            var ThisAssembly = System.Reflection.Assembly.GetExecutingAssembly();
-            var NameOfAssembly = ThisAssembly.GetName();
-            var VersionNumber = NameOfAssembly.Version;
-            Text = string.Format("Chess Clocks v{0}", VersionNumber.ToString());
+            Text = string.Format("Chess Clocks v{0}", System.Reflection.Assembly.GetExecutingAssembly().GetName().Version);
 
             _t.Elapsed += new System.Timers.ElapsedEventHandler(t_Elapsed);
             _t.Start();

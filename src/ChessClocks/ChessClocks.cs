@@ -86,7 +86,7 @@ namespace ChessClocks {
                 }
             }
 
-            public string ToString() {
+            public override string ToString() {
                 var sb = new StringBuilder(100);
                 if (MovesPerTC > 0) {
                     sb.AppendFormat("{0} / ", MovesPerTC);

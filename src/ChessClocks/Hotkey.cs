@@ -8,7 +8,7 @@ namespace ChessClocks
 	class Hotkey : IDisposable
 	{
 		[DllImport("user32.dll", SetLastError = true)]
-		static extern bool RegisterHotKey(IntPtr hWnd, int id, int fsModifiers, int vlc);
+		static extern bool RegisterHotKey(IntPtr hWnd, int id, int fsModifiers, int vk);
 		[DllImport("user32.dll", SetLastError = true)]
 		static extern bool UnregisterHotKey(IntPtr hWnd, int id);
 		[DllImport("kernel32.dll", SetLastError = true)]
